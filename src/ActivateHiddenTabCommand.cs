@@ -1,0 +1,5 @@
+using EnvDTE;
+
+namespace TabsStudioSingleRow
+{
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+using EnvDTE;
+using TabsStudioExt;
+
+namespace TabsStudioSingleRow
+{
+}
