@@ -1,5 +1,0 @@
-using EnvDTE;
-
-namespace TabsStudioSingleRow
-{
-}

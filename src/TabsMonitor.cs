@@ -1,7 +1,0 @@
-using System.Windows;
-using System.Windows.Controls;
-using TabsStudioExt;
-
-namespace TabsStudioSingleRow
-{
-}
